@@ -15,8 +15,9 @@ using SASStoredProcess;
 using SASCache;
 
 using System.Security;
+using System.Threading;
 
-namespace CalriVel
+namespace SASSPSProvider
 {
 	public class Provider : WS.Provider
 	{
@@ -683,6 +684,18 @@ namespace CalriVel
 				m_cacheWriter = cw;
 				m_xmlToWrite = xmlToWrite;
 			}
+			public void Write()
+			{
+				try
+				{
+					m_cacheWriter.Write(m_xmlToWrite);
+					m_cacheWriter.Close();
+				}
+				catch (Exception e)
+				{
+					m_Exception = e;
+				}
+			}
 		}
 		private class ReadStreamInThread
 		{
@@ -693,6 +706,125 @@ namespace CalriVel
 			{
 				m_cacheReader = cr;
 			}
+			public void Read()
+			{
+				try
+				{
+					m_stringData = new StringBuilder();
+					string strData;
+					while ((strData = m_cacheReader.Read()) != null)
+						m_stringData.Append(strData);
+				}
+				catch (Exception e)
+				{
+					m_Exception = e;
+				}
+			}
+		}
+
+		private void ThrowClientFault(string strResource, string strName)
+		{
+			m_Controller.ThrowSoapFault(false, String.Format(ResMgr.GetString(strResource), strName), "", null);
+		}
+
+		// command: <StoredProcess name="/Folder/Name"> holding <Parameter name="P">value</Parameter>
+		// and <Stream name="S">xml</Stream> elements
+		public override XmlElement Execute(XmlElement command, NameValueCollection properties)
+		{
+			string strPath = command.GetAttribute("name");
+			string reposid="";
+			IOMI obOMR = GetOMR(properties,out reposid);
+			string strXMLselect = "<XMLSelect search=\"" + MakeXMLSelect(strPath) + "\" /> " + Provider.strOMRTemplate;
+			string strResultXML;
+			obOMR.GetMetadataObjects(reposid, "ClassifierMap",out strResultXML,"SAS",10628, strXMLselect);
+			DoneWithOMR(obOMR);
+
+			XmlDocument xmlDocMetadataObjects = new XmlDocument();
+			xmlDocMetadataObjects.LoadXml(strResultXML);
+			XmlElement elementClassifierMap = (XmlElement)xmlDocMetadataObjects.GetElementsByTagName("ClassifierMap")[0];
+			if (elementClassifierMap == null)
+				ThrowClientFault("Ex_StoredProcessNotFound", strPath);
+
+			Hashtable expectedArguments = GetExpectedParameters(elementClassifierMap);
+			Hashtable expectedStreamList = GetExpectedStreams(elementClassifierMap);
+			NameValueCollection parameters = new NameValueCollection();
+			Hashtable streams = new Hashtable();
+			foreach (XmlNode node in command.ChildNodes)
+			{
+				if (!(node is XmlElement))
+					continue;
+				string strName = ((XmlElement)node).GetAttribute("name");
+				if (node.LocalName == "Parameter")
+				{
+					ExpectedParameter ep = (ExpectedParameter)expectedArguments[strName.ToUpper()];
+					if (ep == null)
+						ThrowClientFault("Ex_ParameterUnknown", strName);
+					if (!ep.m_boolModifiable)
+						ThrowClientFault("Ex_ParameterNotModifiable", strName);
+					ep.m_boolUsed = true;
+					parameters[ep.m_strName] = node.InnerText;
+				}
+				else if (node.LocalName == "Stream")
+				{
+					ExpectedStream es = (ExpectedStream)expectedStreamList[strName.ToUpper()];
+					if (es == null)
+						ThrowClientFault("Ex_StreamUnknown", strName);
+					es.m_boolUsed = true;
+					streams[es.m_strName] = node.InnerXml;
+				}
+			}
+			foreach (ExpectedParameter ep in expectedArguments.Values)
+			{
+				if (ep.m_boolUsed)
+					continue;
+				if (ep.m_boolRequired)
+					ThrowClientFault("Ex_ParameterRequired", ep.m_strName);
+				parameters[ep.m_strName] = ep.m_strDefault;
+			}
+			foreach (ExpectedStream es in expectedStreamList.Values)
+			{
+				if (!es.m_boolUsed)
+					ThrowClientFault("Ex_StreamRequired", es.m_strName);
+			}
+
+			// the program runs on the server that its metadata names, with the login that GetOMR kept
+			XmlElement elementFile = (XmlElement)elementClassifierMap.SelectSingleNode("SourceCode/File");
+			string strProgram = ((XmlElement)elementFile.SelectSingleNode("Directories/Directory")).GetAttribute("DirectoryName") + "/" + elementFile.GetAttribute("FileName");
+			string strServer = ((XmlElement)elementClassifierMap.SelectSingleNode("ComputeLocations/*")).GetAttribute("Name");
+			StoredProcessServer sps = new StoredProcessServer(strServer, m_OMRLoginDef);
+			foreach (string strName in parameters)
+				sps.SetParameter(strName, parameters[strName]);
+
+			ArrayList writers = new ArrayList();
+			ArrayList threads = new ArrayList();
+			foreach (ExpectedStream es in expectedStreamList.Values)
+			{
+				WriteStreamInThread writer = new WriteStreamInThread(sps.CreateInputStream(es.m_strName), (string)streams[es.m_strName]);
+				Thread thread = new Thread(new ThreadStart(writer.Write));
+				thread.Start();
+				// a multi-pass stream is cached whole before the program runs
+				if (es.m_boolMultiPass)
+					thread.Join();
+				writers.Add(writer);
+				threads.Add(thread);
+			}
+			ReadStreamInThread reader = new ReadStreamInThread(sps.Execute(strProgram));
+			Thread readThread = new Thread(new ThreadStart(reader.Read));
+			readThread.Start();
+			threads.Add(readThread);
+			foreach (Thread thread in threads)
+				thread.Join();
+			foreach (WriteStreamInThread writer in writers)
+			{
+				if (writer.m_Exception != null)
+					m_Controller.ThrowSoapFault(true,"","",writer.m_Exception);
+			}
+			if (reader.m_Exception != null)
+				m_Controller.ThrowSoapFault(true,"","",reader.m_Exception);
+
+			XmlDocument docResult = new XmlDocument();
+			docResult.LoadXml(reader.m_stringData.ToString());
+			return docResult.DocumentElement;
 		}
 
 		private string MakeXMLSelect(string storedProcessPath)
