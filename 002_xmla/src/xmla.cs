@@ -127,6 +127,8 @@ namespace WS
         public Provider GetProvider(string strProvider, BeginSession beginSession, EndSession endSession, ref Session session)
         {
             m_Controller.Ctext.Trace.Write("About to call GetProvider on the SessionManager");
+            if (endSession != null && m_SessionWrapperList[endSession.SessionId] != null)
+                ((SessionWrapper)m_SessionWrapperList[endSession.SessionId]).Terminate();
             if (strProvider == null)
                 return null;
             SessionWrapper sessionWrapper;
@@ -224,6 +226,8 @@ namespace WS
 
             public void Terminate()
             {
+                foreach (Provider provider in m_Providers.Values)
+                    provider.EndSession();
                 m_Timer.Dispose();
                 m_SessionManager.m_SessionWrapperList.Remove(m_SessionId);
             }

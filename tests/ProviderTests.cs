@@ -1,0 +1,112 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Xml;
+using Xunit;
+using static Tests.Soap;
+
+namespace Tests
+{
+    // Discover through the provider loaded for Provider=sassps, the logins it signs in with, and sessions.
+    public class ProviderTests
+    {
+        const string DataSource = "<DataSourceInfo>Provider=sassps</DataSourceInfo>";
+
+        static string[] Texts(XmlNode node, string xpath)
+        {
+            return node.SelectNodes(xpath, Ns).Cast<XmlNode>().Select(n => n.InnerText).OrderBy(s => s, StringComparer.Ordinal).ToArray();
+        }
+
+        [Fact]
+        public void DataSourcesAreTheStoredProcessesWithTheKeyword()
+        {
+            foreach (string properties in new[] { "", DataSource })
+            {
+                XmlDocument doc = Discover("DISCOVER_DATASOURCES", "", properties);
+                Assert.Equal(new[] { "/Finance/Reports/Monthly/Cash Flow", "/Finance/Reports/Sales Report", "/Operations/Stock Levels" },
+                    Texts(doc, "//r:row/r:DataSourceName"));
+                XmlNode row = doc.SelectSingleNode("//r:row[r:DataSourceName='/Operations/Stock Levels']", Ns);
+                Assert.Equal("Stock of the items given, in one warehouse", Text(doc, "//r:row[r:DataSourceName='/Operations/Stock Levels']/r:DataSourceDescription"));
+                Assert.Equal(Environment.GetEnvironmentVariable("XMLA_URL"), row["URL", Ns.LookupNamespace("r")].InnerText);
+                Assert.Equal("Provider=sassps", row["DataSourceInfo", Ns.LookupNamespace("r")].InnerText);
+                Assert.Equal("Unauthenticated", row["AuthenticationMode", Ns.LookupNamespace("r")].InnerText);
+            }
+        }
+
+        [Fact]
+        public void StoredProcessParametersDescribeParametersAndStreams()
+        {
+            XmlDocument doc = Discover("STOREDPROCESS_PARAMETERS", "", DataSource);
+            Assert.Equal(3, Select(doc, "//s:row").Count);
+            XmlNode sales = doc.SelectSingleNode("//s:row[s:StoredProcessName='/Finance/Reports/Sales Report']", Ns);
+            Assert.Equal(new[] { "currency", "format", "year" }, Texts(sales, "s:Parameters/s:Parameter/s:Name"));
+            XmlNode year = sales.SelectSingleNode("s:Parameters/s:Parameter[s:Name='year']", Ns);
+            Assert.Equal("year|Year of the report|Integer|true|", string.Join("|", year.ChildNodes.Cast<XmlNode>().Select(n => n.InnerText)));
+            Assert.Equal("EUR", sales.SelectSingleNode("s:Parameters/s:Parameter[s:Name='currency']/s:Default", Ns).InnerText);
+            Assert.Equal(new[] { "regions", "targets" }, Texts(sales, "s:Streams/s:Stream/s:Name"));
+
+            doc = Discover("STOREDPROCESS_PARAMETERS", "<StoredProcessName>/Operations/Stock Levels</StoredProcessName>", DataSource);
+            Assert.Equal(new[] { "/Operations/Stock Levels" }, Texts(doc, "//s:row/s:StoredProcessName"));
+            Assert.Equal(new[] { "unit", "warehouse" }, Texts(doc, "//s:Parameter/s:Name"));
+            Assert.Equal(new[] { "items" }, Texts(doc, "//s:Stream/s:Name"));
+        }
+
+        [Fact]
+        public void SchemaRowsetsOfTheProviderAddStoredProcessParameters()
+        {
+            XmlDocument doc = Discover("DISCOVER_SCHEMA_ROWSETS", "", DataSource);
+            Assert.Equal(7, Select(doc, "//r:row").Count);
+            XmlNode row = doc.SelectSingleNode("//r:row[r:SchemaName='STOREDPROCESS_PARAMETERS']", Ns);
+            Assert.NotNull(row.SelectSingleNode("r:Restrictions/r:StoredProcessName", Ns));
+            Assert.Equal("The stored processes offered as data sources, each with its parameters and streams.", row["Description", Ns.LookupNamespace("r")].InnerText);
+        }
+
+        [Fact]
+        public void UserNameIsNeededWhereTheConnectionFilesHoldNoLogin()
+        {
+            XmlDocument doc = Execute("<StoredProcess name=\"/Finance/Reports/Monthly/Cash Flow\" />",
+                DataSource + "<UserName>alice</UserName><Password>pw</Password><Domain>corp</Domain>");
+            XmlElement result = (XmlElement)doc.SelectSingleNode("//x:return/StoredProcessResult", Ns);
+            Assert.Equal("alice", result.GetAttribute("user"));
+            Assert.Equal("corp", result.GetAttribute("domain"));
+
+            string config = Path.Combine(Site, "Data", "xmla.config");
+            string original = File.ReadAllText(config);
+            try
+            {
+                XmlDocument noLogin = new XmlDocument();
+                noLogin.LoadXml(original);
+                XmlNode userFile = noLogin.SelectSingleNode("//userMetadataFile");
+                userFile.ParentNode.RemoveChild(userFile);
+                noLogin.Save(config);
+
+                AssertFault(Discover("DISCOVER_DATASOURCES", "", DataSource), "Server", "not configured or holds no login");
+                doc = Discover("DISCOVER_DATASOURCES", "", DataSource + "<UserName>alice</UserName><Password>pw</Password>");
+                Assert.Equal(3, Select(doc, "//r:row").Count);
+                Assert.Equal("Authenticated", Text(doc, "//r:row/r:AuthenticationMode"));
+            }
+            finally
+            {
+                File.WriteAllText(config, original);
+            }
+        }
+
+        [Fact]
+        public void SessionsLiveFromBeginSessionToEndSession()
+        {
+            const string xmla = "xmlns=\"urn:schemas-microsoft-com:xml-analysis\"";
+            XmlDocument doc = Discover("DISCOVER_DATASOURCES", "", DataSource, "<BeginSession " + xmla + " />");
+            string id = ((XmlElement)doc.SelectSingleNode("//soap:Header/x:Session", Ns)).GetAttribute("SessionId");
+            string session = "<Session " + xmla + " SessionId=\"" + id + "\" />";
+            doc = Discover("DISCOVER_DATASOURCES", "", DataSource, session);
+            Assert.Equal(3, Select(doc, "//r:row").Count);
+            Assert.Equal(id, ((XmlElement)doc.SelectSingleNode("//soap:Header/x:Session", Ns)).GetAttribute("SessionId"));
+
+            AssertFault(Discover("DISCOVER_DATASOURCES", "", DataSource, "<Session " + xmla + " SessionId=\"99999\" />"), "Server", "Session 99999 does not exist.");
+
+            doc = Discover("DISCOVER_DATASOURCES", "", DataSource, "<EndSession " + xmla + " SessionId=\"" + id + "\" />");
+            Assert.Equal(3, Select(doc, "//r:row").Count);
+            AssertFault(Discover("DISCOVER_DATASOURCES", "", DataSource, session), "Server", "Session " + id + " does not exist.");
+        }
+    }
+}
