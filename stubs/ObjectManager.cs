@@ -35,6 +35,7 @@ namespace SASObjectManager
         // The error that SetMetadataFile raises when the connection files hold no login.
         private const int E_NOLOGIN = unchecked((int)0x8004210A);
 
+        private MetadataServer m_Server = new MetadataServer();
         private ServerDef m_ServerDef = new ServerDefClass();
         private LoginDef m_LoginDef;
 
@@ -87,7 +88,7 @@ namespace SASObjectManager
 
             XmlNode ndRepository = eltConnection == null ? null : eltConnection.SelectSingleNode("Properties/Property[@PropertyName='Repository']/@DefaultValue");
             if (ndRepository != null)
-                SearchBase = new MetadataServer().RepositoryId(ndRepository.Value);
+                SearchBase = m_Server.RepositoryId(ndRepository.Value);
         }
 
         public ServerDef GetOMRServerDef()
@@ -102,7 +103,7 @@ namespace SASObjectManager
 
         public object CreateOMRConnection(ServerDef serverDef, string strUserName, string strPassword)
         {
-            return new MetadataServer();
+            return m_Server;
         }
     }
 
