@@ -11,6 +11,7 @@ namespace Tests
     public class ProviderTests
     {
         const string DataSource = "<DataSourceInfo>Provider=sassps</DataSourceInfo>";
+        const string Rowset = "urn:schemas-microsoft-com:xml-analysis:rowset";
 
         static string[] Texts(XmlNode node, string xpath)
         {
@@ -26,10 +27,10 @@ namespace Tests
                 Assert.Equal(new[] { "/Finance/Reports/Monthly/Cash Flow", "/Finance/Reports/Sales Report", "/Operations/Stock Levels" },
                     Texts(doc, "//r:row/r:DataSourceName"));
                 XmlNode row = doc.SelectSingleNode("//r:row[r:DataSourceName='/Operations/Stock Levels']", Ns);
-                Assert.Equal("Stock of the items given, in one warehouse", Text(doc, "//r:row[r:DataSourceName='/Operations/Stock Levels']/r:DataSourceDescription"));
-                Assert.Equal(Environment.GetEnvironmentVariable("XMLA_URL"), row["URL", Ns.LookupNamespace("r")].InnerText);
-                Assert.Equal("Provider=sassps", row["DataSourceInfo", Ns.LookupNamespace("r")].InnerText);
-                Assert.Equal("Unauthenticated", row["AuthenticationMode", Ns.LookupNamespace("r")].InnerText);
+                Assert.Equal("Stock of the items given, in one warehouse", row["DataSourceDescription", Rowset].InnerText);
+                Assert.Equal(Environment.GetEnvironmentVariable("XMLA_URL"), row["URL", Rowset].InnerText);
+                Assert.Equal("Provider=sassps", row["DataSourceInfo", Rowset].InnerText);
+                Assert.Equal("Unauthenticated", row["AuthenticationMode", Rowset].InnerText);
             }
         }
 
@@ -58,7 +59,7 @@ namespace Tests
             Assert.Equal(7, Select(doc, "//r:row").Count);
             XmlNode row = doc.SelectSingleNode("//r:row[r:SchemaName='STOREDPROCESS_PARAMETERS']", Ns);
             Assert.NotNull(row.SelectSingleNode("r:Restrictions/r:StoredProcessName", Ns));
-            Assert.Equal("The stored processes offered as data sources, each with its parameters and streams.", row["Description", Ns.LookupNamespace("r")].InnerText);
+            Assert.Equal("The stored processes offered as data sources, each with its parameters and streams.", row["Description", Rowset].InnerText);
         }
 
         [Fact]
