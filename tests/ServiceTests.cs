@@ -62,12 +62,23 @@ namespace Tests
             XmlDocument doc = Discover("DISCOVER_PROPERTIES", "<PropertyName>Content</PropertyName>", "");
             Assert.Equal("Content", Text(doc, "//r:row/r:PropertyName"));
             Assert.Single(Select(doc, "//r:row"));
+            doc = Discover("DISCOVER_PROPERTIES", "<PropertyName/>", "");
+            Assert.NotNull(doc.SelectSingleNode("//x:return", Ns));
+            Assert.Empty(Select(doc, "//r:row"));
         }
 
         [Fact]
-        public void ExecuteWithoutDataSourceIsAClientFault()
+        public void DataSourceInfoMustNameAProviderThatLoads()
         {
-            AssertFault(Execute("<StoredProcess name=\"/Finance/Reports/Sales Report\" />", ""), "Client", "Execute needs a DataSourceInfo that names a provider");
+            const string command = "<StoredProcess name=\"/Finance/Reports/Sales Report\" />";
+            foreach (string properties in new[] { "", "<DataSourceInfo>Location=here</DataSourceInfo>" })
+            {
+                AssertFault(Execute(command, properties), "Client", "Execute needs a DataSourceInfo that names a provider");
+                Assert.Equal(5, Select(Discover("DISCOVER_PROPERTIES", "", properties), "//r:row").Count);
+            }
+            const string missing = "<DataSourceInfo>Provider=nothing</DataSourceInfo>";
+            AssertFault(Execute(command, missing), "Server", "The provider 'NOTHING' could not be loaded.");
+            AssertFault(Discover("DISCOVER_PROPERTIES", "", missing), "Server", "The provider 'NOTHING' could not be loaded.");
         }
     }
 }

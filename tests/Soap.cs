@@ -57,10 +57,10 @@ namespace Tests
                 + properties + "</PropertyList></Properties></Discover>", headers);
         }
 
-        public static XmlDocument Execute(string command, string properties)
+        public static XmlDocument Execute(string command, string properties, string headers = "")
         {
             return Call("Execute", "<Execute xmlns=\"urn:schemas-microsoft-com:xml-analysis\"><Command>" + command
-                + "</Command><Properties><PropertyList>" + properties + "</PropertyList></Properties></Execute>");
+                + "</Command><Properties><PropertyList>" + properties + "</PropertyList></Properties></Execute>", headers);
         }
 
         public static XmlNodeList Select(XmlDocument doc, string xpath)

@@ -108,6 +108,7 @@ namespace WS
 
     public class SessionManager
     {
+        [ThreadStatic]
         public static IController m_Controller;
 
         public SessionManager()
@@ -121,7 +122,7 @@ namespace WS
 
         ~SessionManager()
         {
-            m_Controller.Ctext.Trace.Write("sasxmla", "SessionManager destructed");
+            Trace.Write("SessionManager destructed", "sasxmla");
         }
 
         public Provider GetProvider(string strProvider, BeginSession beginSession, EndSession endSession, ref Session session)
@@ -133,6 +134,8 @@ namespace WS
                 return null;
             SessionWrapper sessionWrapper;
             string strProviderName = ExtractProviderName(strProvider);
+            if (strProviderName == null)
+                return null;
 
             /// check if the session is to be associated with this instance of GetProvider
             if (session != null)
@@ -160,6 +163,9 @@ namespace WS
             }
 
             Provider provider = sessionWrapper.GetProvider(strProviderName);
+            if (provider == null)
+                throw new System.Exception(
+                    String.Format(m_Controller.ResMgr.GetString("Ex_ProviderNotLoaded"), strProviderName));
             provider.BeginSession(m_Controller);
 
             EngageSession(session);
@@ -309,8 +315,7 @@ namespace WS
             public SessionWrapper(SessionManager sm)
             {
                 m_SessionManager = sm;
-                m_SessionId = m_iLastSessionId;
-                m_iLastSessionId++;
+                m_SessionId = Interlocked.Increment(ref m_iLastSessionId) - 1;
                 Accessed();
 
                 m_Timer = new System.Threading.Timer(new TimerCallback(TimerNotify), this, Timeout.Infinite, Timeout.Infinite);
@@ -330,7 +335,7 @@ namespace WS
         }
 
 
-        private SortedList m_SessionWrapperList = new SortedList();
+        private SortedList m_SessionWrapperList = SortedList.Synchronized(new SortedList());
 
     };
 
@@ -396,7 +401,7 @@ namespace WS
 
         ~GARRETRAAnalysis()
         {
-            Context.Trace.Write("sasxmla", "GARRETRAAnalysis destructed");
+            Trace.Write("GARRETRAAnalysis destructed", "sasxmla");
         }
 
         public string GetServerURL()
@@ -680,8 +685,9 @@ SoapHeader("m_EndSession", Direction = SoapHeaderDirection.In, Required = false)
                 provider = null;
                 provider = m_SessionManager.GetProvider(propertyDictionary["DataSourceInfo"], m_BeginSession, m_EndSession, ref m_Session);
             }
-            catch
+            catch (Exception e)
             {
+                ThrowSoapFault(true, e.Message, "", e);
             }
             if (provider == null)
             {
@@ -741,7 +747,7 @@ SoapHeader("m_EndSession", Direction = SoapHeaderDirection.In, Required = false)
                 }
                 else
                 {
-                    AddToFilter(ref strFilter, strTagName, node.Value);
+                    AddToFilter(ref strFilter, strTagName, node.InnerText);
                 }
             }
 
