@@ -34,9 +34,10 @@ namespace SASOMI
             return null;
         }
 
+        // With no name, the server's default repository: its first.
         public string RepositoryId(string strName)
         {
-            XmlElement eltRepository = FindRepository("Name", strName);
+            XmlElement eltRepository = strName == null ? (XmlElement)m_docRepositories.SelectSingleNode("Repositories/Repository") : FindRepository("Name", strName);
             return eltRepository == null ? "" : eltRepository.GetAttribute("Id");
         }
 

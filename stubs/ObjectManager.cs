@@ -43,7 +43,13 @@ namespace SASObjectManager
 
         public object OMRInterface
         {
-            get { return CreateOMRConnection(m_ServerDef, m_LoginDef.LoginName, m_LoginDef.Password); }
+            get
+            {
+                // This machine has no default connection: only SetMetadataFile sets one up.
+                if (m_LoginDef == null)
+                    throw new COMException("No connection to the metadata server is set up.");
+                return CreateOMRConnection(m_ServerDef, m_LoginDef.LoginName, m_LoginDef.Password);
+            }
         }
 
         public void SetMetadataFile(string strSystemFile, string strUserFile, bool bShared)
@@ -87,8 +93,7 @@ namespace SASObjectManager
                 throw new COMException("The connection files hold no login.", E_NOLOGIN);
 
             XmlNode ndRepository = eltConnection == null ? null : eltConnection.SelectSingleNode("Properties/Property[@PropertyName='Repository']/@DefaultValue");
-            if (ndRepository != null)
-                SearchBase = m_Server.RepositoryId(ndRepository.Value);
+            SearchBase = m_Server.RepositoryId(ndRepository == null ? null : ndRepository.Value);
         }
 
         public ServerDef GetOMRServerDef()

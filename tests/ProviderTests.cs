@@ -12,6 +12,7 @@ namespace Tests
     {
         const string DataSource = "<DataSourceInfo>Provider=sassps</DataSourceInfo>";
         const string Rowset = "urn:schemas-microsoft-com:xml-analysis:rowset";
+        const string SasRowset = "urn:schemas-sas-com:xml-analysis:rowset";
 
         static string[] Texts(XmlNode node, string xpath)
         {
@@ -43,8 +44,10 @@ namespace Tests
             Assert.Equal(new[] { "currency", "format", "year" }, Texts(sales, "s:Parameters/s:Parameter/s:Name"));
             XmlNode year = sales.SelectSingleNode("s:Parameters/s:Parameter[s:Name='year']", Ns);
             Assert.Equal("year|Year of the report|Integer|true|", string.Join("|", year.ChildNodes.Cast<XmlNode>().Select(n => n.InnerText)));
-            Assert.Equal("EUR", sales.SelectSingleNode("s:Parameters/s:Parameter[s:Name='currency']/s:Default", Ns).InnerText);
+            XmlNode currency = sales.SelectSingleNode("s:Parameters/s:Parameter[s:Name='currency']", Ns);
+            Assert.Equal("Currency of the amounts (<EUR> & the like)|EUR", currency["Description", SasRowset].InnerText + "|" + currency["Default", SasRowset].InnerText);
             Assert.Equal(new[] { "regions", "targets" }, Texts(sales, "s:Streams/s:Stream/s:Name"));
+            Assert.Equal("Sales targets & quotas by region", Text(doc, "//s:Stream[s:Name='targets']/s:Description"));
 
             doc = Discover("STOREDPROCESS_PARAMETERS", "<StoredProcessName>/Operations/Stock Levels</StoredProcessName>", DataSource);
             Assert.Equal(new[] { "/Operations/Stock Levels" }, Texts(doc, "//s:row/s:StoredProcessName"));
@@ -71,20 +74,44 @@ namespace Tests
             Assert.Equal("alice", result.GetAttribute("user"));
             Assert.Equal("corp", result.GetAttribute("domain"));
 
-            string config = Path.Combine(Site, "Data", "xmla.config");
-            string original = File.ReadAllText(config);
-            try
+            WithConfigWithout(() =>
             {
-                XmlDocument noLogin = new XmlDocument();
-                noLogin.LoadXml(original);
-                XmlNode userFile = noLogin.SelectSingleNode("//userMetadataFile");
-                userFile.ParentNode.RemoveChild(userFile);
-                noLogin.Save(config);
-
                 AssertFault(Discover("DISCOVER_DATASOURCES", "", DataSource), "Server", "not configured or holds no login");
                 doc = Discover("DISCOVER_DATASOURCES", "", DataSource + "<UserName>alice</UserName><Password>pw</Password>");
                 Assert.Equal(3, Select(doc, "//r:row").Count);
                 Assert.Equal("Authenticated", Text(doc, "//r:row/r:AuthenticationMode"));
+            }, "userMetadataFile");
+        }
+
+        [Fact]
+        public void TheLoginFileAloneOrNoConnectionFileIsAnswered()
+        {
+            WithConfigWithout(() =>
+            {
+                XmlDocument doc = Discover("DISCOVER_DATASOURCES", "", DataSource);
+                Assert.Equal(3, Select(doc, "//r:row").Count);
+                Assert.Equal("Unauthenticated", Text(doc, "//r:row/r:AuthenticationMode"));
+            }, "systemMetadataFile");
+            WithConfigWithout(() => AssertFault(Discover("DISCOVER_DATASOURCES", "", DataSource), "Server", "metadata server"),
+                "systemMetadataFile", "userMetadataFile");
+        }
+
+        // Runs check with the site's Data/xmla.config less the elements named, then puts the file back.
+        static void WithConfigWithout(Action check, params string[] elements)
+        {
+            string config = Path.Combine(Site, "Data", "xmla.config");
+            string original = File.ReadAllText(config);
+            try
+            {
+                XmlDocument edited = new XmlDocument();
+                edited.LoadXml(original);
+                foreach (string element in elements)
+                {
+                    XmlNode node = edited.SelectSingleNode("//" + element);
+                    node.ParentNode.RemoveChild(node);
+                }
+                edited.Save(config);
+                check();
             }
             finally
             {
@@ -103,7 +130,9 @@ namespace Tests
             Assert.Equal(3, Select(doc, "//r:row").Count);
             Assert.Equal(id, ((XmlElement)doc.SelectSingleNode("//soap:Header/x:Session", Ns)).GetAttribute("SessionId"));
 
-            AssertFault(Discover("DISCOVER_DATASOURCES", "", DataSource, "<Session " + xmla + " SessionId=\"99999\" />"), "Server", "Session 99999 does not exist.");
+            string unknown = "<Session " + xmla + " SessionId=\"99999\" />";
+            AssertFault(Discover("DISCOVER_DATASOURCES", "", DataSource, unknown), "Server", "Session 99999 does not exist.");
+            AssertFault(Execute("<StoredProcess name=\"/Operations/Stock Levels\" />", DataSource, unknown), "Server", "Session 99999 does not exist.");
 
             doc = Discover("DISCOVER_DATASOURCES", "", DataSource, "<EndSession " + xmla + " SessionId=\"" + id + "\" />");
             Assert.Equal(3, Select(doc, "//r:row").Count);

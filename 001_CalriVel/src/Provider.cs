@@ -93,7 +93,8 @@ namespace SASSPSProvider
 			}
 
 			XmlDocument systemXMLDoc = new XmlDocument();
-			systemXMLDoc.Load(strSystemXML);
+			if (strSystemXML.Length > 0)
+				systemXMLDoc.Load(strSystemXML);
 			nodelist = systemXMLDoc.GetElementsByTagName("COMConnection");
 			if (nodelist.Count == 1)
 				return "Integrated";
@@ -257,9 +258,9 @@ namespace SASSPSProvider
 			string strSystem = string.Empty;
 			string strUserFile = string.Empty;
 
-			// guarantee itconfig has been refreshed before continuing
+			// read the connection files that the configuration names; with neither, the default connection is used
 			XmlNodeList nodelist = null;
-			while (strSystem.Length==0 && strUserFile.Length == 0)
+			if (strSystem.Length==0 && strUserFile.Length == 0)
 			{
 				nodelist = m_Controller.GetConfig().GetElementsByTagName("systemMetadataFile");
 				if (nodelist.Count == 1)
@@ -481,9 +482,9 @@ namespace SASSPSProvider
 				{
 					strRequired = "true";
 				}
-				s = "<Name xmlns=\"urn:schemas-sas-com:xml-analysis:rowset\">" + ep.m_strName + "</Name>" + "<Description xmlns=\"urn:schemas-sas-com:xml-analysis:rowset\">" + ep.m_strDescription + "</Description>"
-						+ "<Type xmlns=\"urn:schemas-sas-com:xml-analysis:rowset\">" + ep.m_strType + "</Type><Required xmlns=\"urn:schemas-sas-com:xml-analysis:rowset\">" + strRequired + "</Required>" 
-						+ "<Default xmlns=\"urn:schemas-sas-com:xml-analysis:rowset\">" + ep.m_strDefault + "</Default>";
+				s = "<Name xmlns=\"urn:schemas-sas-com:xml-analysis:rowset\">" + SecurityElement.Escape(ep.m_strName) + "</Name>" + "<Description xmlns=\"urn:schemas-sas-com:xml-analysis:rowset\">" + SecurityElement.Escape(ep.m_strDescription) + "</Description>"
+						+ "<Type xmlns=\"urn:schemas-sas-com:xml-analysis:rowset\">" + SecurityElement.Escape(ep.m_strType) + "</Type><Required xmlns=\"urn:schemas-sas-com:xml-analysis:rowset\">" + strRequired + "</Required>" 
+						+ "<Default xmlns=\"urn:schemas-sas-com:xml-analysis:rowset\">" + SecurityElement.Escape(ep.m_strDefault) + "</Default>";
 
 				e1 = dataDoc.CreateElement("Parameter", "urn:schemas-sas-com:xml-analysis:rowset");
 				e1.InnerXml = s;
@@ -496,7 +497,7 @@ namespace SASSPSProvider
 			
 			foreach (ExpectedStream es in expectedStreamList.Values)
 			{
-				s = "<Name xmlns=\"urn:schemas-sas-com:xml-analysis:rowset\">" + es.m_strName + "</Name>" + "<Description xmlns=\"urn:schemas-sas-com:xml-analysis:rowset\">" + es.m_strDescription + "</Description>" ;
+				s = "<Name xmlns=\"urn:schemas-sas-com:xml-analysis:rowset\">" + SecurityElement.Escape(es.m_strName) + "</Name>" + "<Description xmlns=\"urn:schemas-sas-com:xml-analysis:rowset\">" + SecurityElement.Escape(es.m_strDescription) + "</Description>" ;
 
 				e2 = dataDoc.CreateElement("Stream", "urn:schemas-sas-com:xml-analysis:rowset");
 				e2.InnerXml = s;
