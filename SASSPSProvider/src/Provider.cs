@@ -388,7 +388,6 @@ namespace SASSPSProvider
 			{
 				nodelist = ((XmlElement)nodelist[0]).GetElementsByTagName("Stream");
 				XmlNode ndProperty;
-				XmlElement elementStream;
 				foreach (XmlNode xmlElement in nodelist)
 				{
 					es = new ExpectedStream();
@@ -398,8 +397,7 @@ namespace SASSPSProvider
 					if (attrStreamType != null)
 						es.m_strDescription = attrStreamType.Value;
 
-					elementStream = (XmlElement)xmlElement;
-					ndProperty = elementStream.SelectSingleNode("Properties/Property[@PropertyName='MultiPass']");
+					ndProperty = xmlElement.SelectSingleNode("Properties/Property[@PropertyName='MultiPass']");
 					if (ndProperty != null)
 					{
 						attrStreamType = ndProperty.Attributes["DefaultValue"];
@@ -417,10 +415,9 @@ namespace SASSPSProvider
 			Hashtable expectedArguments = new Hashtable(8);
 			XmlNodeList nodelist;
 			
-			nodelist = elementClassifierMap.GetElementsByTagName("ClassifierSources");
 			string strLoop = "Properties/Property/PrimaryPropertyGroup/*/PropertySets/PropertySet/SetProperties/Property";
 
-			nodelist = ((XmlElement)elementClassifierMap).SelectNodes(strLoop);
+			nodelist = elementClassifierMap.SelectNodes(strLoop);
 			ExpectedParameter expectedArg;
 			XmlAttribute attrPropType;
 			
@@ -444,7 +441,7 @@ namespace SASSPSProvider
 				if (attrPropType != null && attrPropType.Value == "0")
 					expectedArg.m_boolModifiable = false;
 				
-				expectedArg.m_strType = ((XmlNode)((XmlElement)xmlElement).SelectSingleNode("OwningType/PropertyType").Attributes["Name"]).Value;
+				expectedArg.m_strType = xmlElement.SelectSingleNode("OwningType/PropertyType").Attributes["Name"].Value;
 	
 				expectedArg.m_boolRequired = false;
 				attrPropType = xmlElement.Attributes["IsRequired"];
@@ -462,10 +459,6 @@ namespace SASSPSProvider
 			XmlElement eClassifierMap = (XmlElement)nodeClassifierMap;
 			string s;
 			string strFullName = GetFullName(nodeClassifierMap);
-			XmlNode ndDesc = nodeClassifierMap.Attributes.GetNamedItem("Desc");
-			string strDesc = null;
-			if (ndDesc != null)
-				strDesc = ndDesc.Value;
 			e = dataDoc.CreateElement("StoredProcessName", "urn:schemas-sas-com:xml-analysis:rowset");
 			e.InnerText = strFullName;
 			row.AppendChild(e);
@@ -519,7 +512,6 @@ namespace SASSPSProvider
 			{
 				string reposid="";
 				IOMI obOMR = GetOMR(nvc,out reposid);
-				DataSet dsSchema = dataDoc.DataSet;
 
 				// All StoredProcesses regardless of depth are collapsed to a simple list
 				// Note: only StoredProcesses with the keyword "XMLA Web Service" are returned
@@ -550,9 +542,8 @@ namespace SASSPSProvider
 			XmlNode attrName = node.Attributes.GetNamedItem("Name");
 			string strFullName;
 			
-			XmlElement eltNode = (XmlElement)node;
 			string strParentQuery = "Trees/Tree | ParentTree/Tree";
-			XmlNode ndParent = eltNode.SelectSingleNode(strParentQuery);
+			XmlNode ndParent = node.SelectSingleNode(strParentQuery);
 			if (ndParent != null)
 			{
 				strFullName = GetFullName(ndParent) + "/" + attrName.Value;
@@ -570,7 +561,6 @@ namespace SASSPSProvider
 			dataDoc.AppendChild(root);
 			string reposid="";
 			IOMI obOMR = GetOMR(nvc,out reposid);
-			DataSet dsSchema = dataDoc.DataSet;
 			
 			// All StoredProcesses regardless of depth are collapsed to a simple list
 			// Note: only StoredProcesses with the keyword "XMLA Web Service" are returned
@@ -832,14 +822,13 @@ namespace SASSPSProvider
 		{
 			// given "/folder1/folder2/stpname1" return
 			// ClassifierMap[@TransformRole='StoredProcess' and @Name='stpname1']/Trees/Tree[@Name='folder2']/ParentTree/Tree[@Name='folder1']
-			string folderName = storedProcessPath;
 			string xmlselect;
 
 			string []paths;
 			int i;
 			char [] seps = new char[]{'/'};
 
-			paths = folderName.Split(seps);
+			paths = storedProcessPath.Split(seps);
 
 			xmlselect = "ClassifierMap[@TransformRole='StoredProcess' and @Name='" + paths[paths.GetUpperBound(0)] + "']";
 			if (paths.Length > 1)

@@ -192,8 +192,7 @@ namespace WS
                 strDSNameValuePair[0] = strDSNameValuePair[0].ToLower();
                 if (strDSNameValuePair[0].CompareTo("provider") == 0)
                 {
-                    string strPName = strDSNameValuePair[1].ToUpper();
-                    return strPName;
+                    return strDSNameValuePair[1].ToUpper();
                 }
             }
 
@@ -243,9 +242,9 @@ namespace WS
                 if (m_Timer != null)
                 {
                     int timeOut = 600;
-                    XmlNodeList providerNodes = SessionManager.m_Controller.GetConfig().GetElementsByTagName("sessionTimeout");
-                    if (providerNodes.Count == 1)
-                        timeOut = Convert.ToInt32(providerNodes[0].InnerText);
+                    XmlNodeList timeoutNodes = SessionManager.m_Controller.GetConfig().GetElementsByTagName("sessionTimeout");
+                    if (timeoutNodes.Count == 1)
+                        timeOut = Convert.ToInt32(timeoutNodes[0].InnerText);
                     m_Timer.Change(timeOut * 1000, System.Threading.Timeout.Infinite);
                 }
             }
@@ -619,10 +618,6 @@ SoapHeader("m_EndSession", Direction = SoapHeaderDirection.In, Required = false)
                         data.WriteXmlSchema(schemastr);
                         schemastr.Seek(0,SeekOrigin.Begin);
                         doc.Load(schemastr);
-                        XmlAttribute attr1 = dataDoc.DocumentElement.Attributes["targetNamespace"];
-                        string strTN = null;
-                        if (attr1 != null)
-                            strTN = attr1.Value;
                         XmlElement root = doc.CreateElement("", "root", data.Namespace);
                         root.AppendChild(doc.DocumentElement);
                         return root;
@@ -682,7 +677,6 @@ SoapHeader("m_EndSession", Direction = SoapHeaderDirection.In, Required = false)
             Provider provider = null;
             try
             {
-                provider = null;
                 provider = m_SessionManager.GetProvider(propertyDictionary["DataSourceInfo"], m_BeginSession, m_EndSession, ref m_Session);
             }
             catch (Exception e)
