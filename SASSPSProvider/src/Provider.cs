@@ -260,19 +260,16 @@ namespace SASSPSProvider
 
 			// read the connection files that the configuration names; with neither, the default connection is used
 			XmlNodeList nodelist = null;
-			if (strSystem.Length==0 && strUserFile.Length == 0)
+			nodelist = m_Controller.GetConfig().GetElementsByTagName("systemMetadataFile");
+			if (nodelist.Count == 1)
 			{
-				nodelist = m_Controller.GetConfig().GetElementsByTagName("systemMetadataFile");
-				if (nodelist.Count == 1)
-				{
-					strSystem = nodelist[0].InnerText;
-				}
+				strSystem = nodelist[0].InnerText;
+			}
 
-				nodelist = m_Controller.GetConfig().GetElementsByTagName("userMetadataFile");
-				if (nodelist.Count == 1)
-				{
-					strUserFile = nodelist[0].InnerText;
-				}
+			nodelist = m_Controller.GetConfig().GetElementsByTagName("userMetadataFile");
+			if (nodelist.Count == 1)
+			{
+				strUserFile = nodelist[0].InnerText;
 			}
 			string strUserName = nvc["UserName"];
 
